@@ -182,3 +182,90 @@ internal static class InstalledReleaseCheck
 }
 
 public sealed record InstallOptions(string ManifestLocation, string GameRoot, string StateRoot, string GameId, TrustStore Trust, bool VerifyOnly = false, int DownloadLimitKBps = 0, string? ManifestSha256 = null, string? ExpectedRelease = null, string? ExpectedExecutable = null, bool CheckInstalledRelease = false, bool TrustInstalled = false);
+
+public static class ReleaseManager
+{
+    public static async Task<bool> InstallAsync(InstallOptions options, Action<object>? report = null, CancellationToken token = default)
+    {
+        string game = Path.GetFullPath(options.GameRoot), state = Path.GetFullPath(options.StateRoot);
+        Paths.NoLinks(game); Paths.NoLinks(state);
+        if (options.CheckInstalledRelease && InstalledReleaseCheck.TryUse(options, game, state))
+        {
+            report?.Invoke(new { operation = "installedReleaseChecked", releaseId = options.ExpectedRelease, game });
+            return true;
+        }
+        using var source = new ReleaseSource(options.ManifestLocation);
+        if (options.DownloadLimitKBps > 0) source.Throttle = new TransferThrottle(() => options.DownloadLimitKBps).Account;
+        byte[] envelopeBytes = await source.Manifest(token);
+        Format.Require(options.ManifestSha256 is null || Format.Hash(envelopeBytes) == options.ManifestSha256, "Manifest SHA-256 mismatch");
+        var envelope = Format.Read<SignedRelease>(envelopeBytes);
+        var manifest = envelope.Verify(options.Trust);
+        Format.Require(manifest.GameId == options.GameId && (options.ExpectedRelease is null || manifest.ReleaseId == options.ExpectedRelease) &&
+            (options.ExpectedExecutable is null || manifest.Executable == options.ExpectedExecutable), "Release does not match the expected game, release or executable");
+        report?.Invoke(new { operation = "manifest", releaseId = manifest.ReleaseId, files = manifest.Files.Count, remote = source.IsRemote });
+        if (options.VerifyOnly)
+        {
+            int differing = 0;
+            foreach (var file in manifest.Files.Where(file => !Matches(Paths.Under(game, file.Path), file)))
+            {
+                differing++;
+                report?.Invoke(new { operation = "differs", path = file.Path, missing = !File.Exists(Paths.Under(game, file.Path)) });
+            }
+            report?.Invoke(new { operation = "verified", releaseId = manifest.ReleaseId, files = manifest.Files.Count, differing });
+            return differing == 0;
+        }
+        var previous = InstalledReleaseCheck.TryBaseline(options.Trust, options.GameId, game, state);
+        InstalledReleaseCheck.Invalidate(state);
+        var installed = previous?.Files.ToDictionary(file => file.Path, StringComparer.Ordinal) ?? new();
+        long downloaded = 0, local = 0; int kept = 0;
+        foreach (var file in manifest.Files)
+        {
+            string path = Paths.Under(game, file.Path);
+            bool trusted = options.TrustInstalled && installed.TryGetValue(file.Path, out var old) && old.Sha256 == file.Sha256 && old.Size == file.Size && File.Exists(path) && new FileInfo(path).Length == file.Size;
+            if (trusted || Matches(path, file)) { kept++; continue; }
+            var current = new Dictionary<string, long>(StringComparer.Ordinal);
+            if (File.Exists(path))
+                using (var stream = File.OpenRead(path))
+                    foreach (var chunk in Chunker.Read(stream, manifest.Chunking, token)) current.TryAdd(Format.Hash(chunk.Bytes), chunk.Offset);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            string temporary = path + ".tmp-" + Guid.NewGuid().ToString("N");
+            try
+            {
+                using (var output = new FileStream(temporary, FileMode.CreateNew))
+                using (var existing = current.Count > 0 ? File.OpenRead(path) : null)
+                    foreach (string id in file.Chunks)
+                    {
+                        var chunk = manifest.Chunks[id]; var bytes = new byte[chunk.Size];
+                        if (existing is not null && current.TryGetValue(id, out long offset))
+                        {
+                            existing.Position = offset; existing.ReadExactly(bytes); local += chunk.Size;
+                        }
+                        else
+                        {
+                            byte[] packed = await source.Range(chunk.Pack, chunk.Offset, chunk.CompressedSize, manifest.Packs[chunk.Pack].Size, token);
+                            downloaded += packed.Length;
+                            using var gzip = new GZipStream(new MemoryStream(packed), CompressionMode.Decompress);
+                            gzip.ReadExactly(bytes); Format.Require(gzip.ReadByte() < 0, "Chunk larger than its manifest size: " + id);
+                        }
+                        Format.Require(Format.Hash(bytes) == id, "Chunk integrity mismatch: " + id);
+                        output.Write(bytes);
+                    }
+                Format.Require(Format.HashFile(temporary) == file.Sha256, "File integrity mismatch: " + file.Path);
+                File.Move(temporary, path, true);
+            }
+            finally { if (File.Exists(temporary)) File.Delete(temporary); }
+            report?.Invoke(new { operation = "installFile", path = file.Path, bytes = file.Size });
+        }
+        var paths = manifest.Files.Select(file => file.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        foreach (var file in installed.Values.Where(file => !paths.Contains(file.Path) && File.Exists(Paths.Under(game, file.Path))))
+        {
+            File.Delete(Paths.Under(game, file.Path));
+            report?.Invoke(new { operation = "removeFile", path = file.Path });
+        }
+        InstalledReleaseCheck.Save(game, state, envelopeBytes, envelope, manifest);
+        report?.Invoke(new { operation = "installed", releaseId = manifest.ReleaseId, baseReleaseId = previous?.ReleaseId, files = manifest.Files.Count, keptFiles = kept, downloadedBytes = downloaded, localChunkBytes = local, releasePackBytes = manifest.Packs.Values.Sum(pack => pack.Size) });
+        return true;
+    }
+
+    private static bool Matches(string path, ReleaseFile file) => File.Exists(path) && new FileInfo(path).Length == file.Size && Format.HashFile(path) == file.Sha256;
+}
