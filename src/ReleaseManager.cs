@@ -8,15 +8,15 @@ namespace VelviRex.Patching;
 
 public sealed class ReleaseManifest
 {
-    public int Protocol { get; set; } = 1;
-    public int RequiredPatcherVersion { get; set; } = 1;
+    public int Protocol { get; set; } = Format.Protocol;
+    public int RequiredPatcherVersion { get; set; } = Format.PatcherVersion;
     public int MinimumLauncherVersion { get; set; } = 4;
     public string GameId { get; set; } = "";
     public string ReleaseId { get; set; } = "";
     public int GameVersion { get; set; }
     public string? SourceCommit { get; set; }
     public string Executable { get; set; } = "";
-    public string Chunking { get; set; } = "gear-v1";
+    public string Chunking { get; set; } = Chunker.Algorithm;
     public List<ReleaseFile> Files { get; set; } = new();
     public Dictionary<string, ReleaseChunk> Chunks { get; set; } = new(StringComparer.Ordinal);
     public Dictionary<string, ReleasePack> Packs { get; set; } = new(StringComparer.Ordinal);
@@ -27,10 +27,10 @@ public sealed class ReleaseManifest
 
     public void Validate()
     {
-        Format.Require(Protocol == 1 && RequiredPatcherVersion > 0 && RequiredPatcherVersion <= 1, "Unsupported patch protocol/helper version");
+        Format.Require(Protocol == Format.Protocol && RequiredPatcherVersion > 0 && RequiredPatcherVersion <= Format.PatcherVersion, "Unsupported patch protocol/helper version");
         Format.Require(MinimumLauncherVersion >= 4 && GameVersion > 0, "Invalid version requirements");
         Format.Require(Regex.IsMatch(GameId, "^[a-zA-Z0-9][a-zA-Z0-9_-]{0,79}$") && Regex.IsMatch(ReleaseId, "^[a-zA-Z0-9][a-zA-Z0-9._-]{0,119}$"), "Invalid game/release identity");
-        Format.Require(Chunking is "gear-v1" or "fixed64-v1", "Unknown chunking algorithm");
+        Format.Require(Chunking is Chunker.Algorithm or Chunker.FixedAlgorithm, "Unknown chunking algorithm");
         Paths.ValidateRelative(Executable);
         Format.Require(Executable.EndsWith(".exe", StringComparison.OrdinalIgnoreCase), "Expected game executable");
         int fileCount = Files.Count;
@@ -55,16 +55,16 @@ public sealed class ReleaseManifest
         foreach (var pack in Packs)
         {
             Paths.ValidateRelative(pack.Key);
-            Format.Require(pack.Key == "packs/" + pack.Value.Sha256 + ".bin" && Format.IsHash(pack.Value.Sha256) && pack.Value.Size is > 0 and <= 67108864, "Invalid pack");
+            Format.Require(pack.Key == "packs/" + pack.Value.Sha256 + ".bin" && Format.IsHash(pack.Value.Sha256) && pack.Value.Size is > 0 and <= Format.MaxPackBytes, "Invalid pack");
         }
         foreach (var kv in Chunks)
         {
             var c = kv.Value;
-            Format.Require(Format.IsHash(kv.Key) && c.Size is > 0 and <= 524288 && c.CompressedSize is > 0 and <= 524288 + 4 * 1024, "Invalid chunk");
+            Format.Require(Format.IsHash(kv.Key) && c.Size is > 0 and <= Chunker.MaxSize && c.CompressedSize is > 0 and <= Chunker.MaxSize + 4 * 1024, "Invalid chunk");
             Format.Require(Packs.TryGetValue(c.Pack, out var pack) && c.Offset >= 0 && c.Offset <= pack.Size - c.CompressedSize, "Invalid chunk range");
         }
         if (SharedDataFingerprint is not null) Format.Require(Format.IsHash(SharedDataFingerprint) && NetworkCompatibilityVersion > 0, "Invalid network compatibility record");
-        bool requireSplit = Files.Any(file => file.Path.Equals("bundles/content.dat", StringComparison.OrdinalIgnoreCase));
+        bool requireSplit = Files.Any(file => file.Path.Equals(SplitReleaseInfo.ContentPath, StringComparison.OrdinalIgnoreCase));
         Format.Require(requireSplit == (SplitRelease is not null), "Encrypted content requires its signed split release selection");
         SplitRelease?.Validate(Files, NetworkCompatibilityVersion, SharedDataFingerprint);
     }
@@ -114,7 +114,7 @@ internal static class InstalledReleaseCheck
         if (!File.Exists(marker) || !File.Exists(receipt)) return false;
         try
         {
-            if (new FileInfo(marker).Length > 8192 || new FileInfo(receipt).Length > 33554432)
+            if (new FileInfo(marker).Length > 8192 || new FileInfo(receipt).Length > Format.MaxManifestBytes)
                 return false;
             var cache = Format.Read<CheckedInstallation>(File.ReadAllBytes(marker));
             if (cache.Schema != 1 || cache.GameId != options.GameId || cache.ReleaseId != options.ExpectedRelease ||
@@ -141,7 +141,7 @@ internal static class InstalledReleaseCheck
         if (!File.Exists(marker) || !File.Exists(receipt)) return null;
         try
         {
-            if (new FileInfo(marker).Length > 8192 || new FileInfo(receipt).Length > 33554432) return null;
+            if (new FileInfo(marker).Length > 8192 || new FileInfo(receipt).Length > Format.MaxManifestBytes) return null;
             var cache = Format.Read<CheckedInstallation>(File.ReadAllBytes(marker));
             if (cache.Schema != 1 || cache.GameId != gameId ||
                 !string.Equals(cache.GameRoot, game, StringComparison.OrdinalIgnoreCase)) return null;

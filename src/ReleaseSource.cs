@@ -24,7 +24,7 @@ public sealed class ReleaseSource : IDisposable {
         timeout.CancelAfter(TimeSpan.FromSeconds(30));
         token = timeout.Token;
         if (local is not null) {
-            Format.Require(new FileInfo(local).Length <= 32 * 1024 * 1024, "Manifest too large");
+            Format.Require(new FileInfo(local).Length <= Format.MaxManifestBytes, "Manifest too large");
             return await File.ReadAllBytesAsync(local, token);
         }
 
@@ -33,7 +33,7 @@ public sealed class ReleaseSource : IDisposable {
         if (response.StatusCode != HttpStatusCode.OK)
             throw new HttpRequestException("Manifest HTTP status: " + (int)response.StatusCode, null, response.StatusCode);
         await using var input = await response.Content.ReadAsStreamAsync(token);
-        return await ReadBounded(input, 32 * 1024 * 1024, null, token);
+        return await ReadBounded(input, Format.MaxManifestBytes, null, token);
     }
     /// <summary>Download a byte range of a pack with a bounded per-operation timeout; a timeout or stall surfaces as an IOException.</summary>
     public async Task<byte[]> Range(string pack, long offset, int count, long total, CancellationToken cancel) {
