@@ -33,8 +33,7 @@ public sealed class ReleaseManifest
         Format.Require(Chunking is Chunker.Algorithm or Chunker.FixedAlgorithm, "Unknown chunking algorithm");
         Paths.ValidateRelative(Executable);
         Format.Require(Executable.EndsWith(".exe", StringComparison.OrdinalIgnoreCase), "Expected game executable");
-        int fileCount = Files.Count;
-        Format.Require(fileCount > 0 && fileCount <= 100000 && Chunks.Count <= 1000000 && Packs.Count <= 100000, "Release limits exceeded");
+        Format.Require(Files.Count > 0 && Files.Count <= 100000 && Chunks.Count <= 1000000 && Packs.Count <= 100000, "Release limits exceeded");
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var directories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in Files)
@@ -88,7 +87,7 @@ public sealed class SignedRelease
     public ReleaseManifest Verify(TrustStore trust)
     {
         Format.Require(trust.Keys.TryGetValue(KeyId, out string? pem) && Schema == 1 && Payload.Length <= 44739242, "Untrusted release signer/schema");
-        using RSA key = RSA.Create(); key.ImportFromPem(pem.AsSpan());
+        using RSA key = RSA.Create(); key.ImportFromPem(pem);
         Format.Require(key.KeySize >= 3072 && KeyName(key) == KeyId, "Invalid trusted key");
         byte[] data = Convert.FromBase64String(Payload);
         Format.Require(key.VerifyData(data, Convert.FromBase64String(Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pss), "Release signature mismatch");
